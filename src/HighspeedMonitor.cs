@@ -334,7 +334,7 @@ namespace HighspeedMonitor
         }
 
         // Daily rollup for the traffic report
-        public List<(DateTime Day, long Rx, long Tx)> GetDailyTraffic(DateTime fromLocalDate, DateTime toLocalDateExclusive)
+        public List<(DateTime Day, long Down, long Up)> GetDailyTraffic(DateTime fromLocalDate, DateTime toLocalDateExclusive)
         {
             lock (_dbSync) return _db!.GetDailyTotals(CurrentIds(), fromLocalDate, toLocalDateExclusive);
         }
@@ -499,10 +499,12 @@ namespace HighspeedMonitor
             {
                 if (string.IsNullOrEmpty(_ifId) || _db == null) return;
                 var now = DateTime.UtcNow;
-                (double day, double last7, double last30, double hourAvg) usage;
+                (double day, double last7, double last30, double yesterday) usage;
+                (long rx, long tx) total;
                 lock (_dbSync)
                 {
                     usage = _db.GetUsageGiB(_ifId, now);
+                    total = _db.GetTotalBytes(_ifId);
                 }
                 // Fold accumulated, not yet persisted bytes into today's/last7/last30 values so the label updates even between DB writes
                 var accRx = Interlocked.Read(ref _accRx);
@@ -511,10 +513,12 @@ namespace HighspeedMonitor
                 double day = usage.day + accGiB;
                 double last7 = usage.last7 + accGiB;
                 double last30 = usage.last30 + accGiB;
+                double totalBytes = total.rx + total.tx;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    _overlay?.UpdateUsage(day, last7, last30, usage.hourAvg, GetConnType());
-                    _stats?.UpdateUsage(day, last7, last30, usage.hourAvg, GetConnType());
+                    _overlay?.UpdateUsage(day, last7, last30, usage.yesterday, GetConnType());
+                    if (totalBytes > 0) _stats?.SetTrafficSplit(total.rx * 100.0 / totalBytes, total.tx * 100.0 / totalBytes);
+                    _stats?.UpdateUsage(day, last7, last30, usage.yesterday, GetConnType());
                 }));
             }
             catch { }
@@ -644,12 +648,12 @@ namespace HighspeedMonitor
                 var now = DateTime.UtcNow;
                 if (!string.IsNullOrEmpty(_ifId))
                 {
-                    (double rxMin, double rxMax, double txMin, double txMax, int samples) stats;
+                    (double maxRx, double maxTx, double avgRx, double avgTx, int samples) stats;
                     lock (_dbSync)
                     {
                         stats = _db!.GetTodayRateStats(_ifId, now);
                     }
-                    _stats.SeedTodayStats(stats.rxMin, stats.rxMax, stats.txMin, stats.txMax, stats.samples);
+                    _stats.SeedTodayStats(stats.maxRx, stats.maxTx, stats.avgRx, stats.avgTx, stats.samples);
                 }
 
                 _stats.Closing += (s, e) => { e.Cancel = true; (s as Window)?.Hide(); };
