@@ -57,6 +57,7 @@ public partial class StatsWindow : Window
         CurDownLabel.InvalidateVisual(); CurUpLabel.InvalidateVisual();
         MaxTodayLabel.InvalidateVisual(); AvgTodayLabel.InvalidateVisual();
         UpdateLayout();
+        ApplyPlotAppearance();   // the rebuilt models keep the saved colours
     }
 
     private void RebuildPlotsForLanguage()
