@@ -44,6 +44,8 @@ public partial class OverlayWindow2 : Window
             _dragArmed = true;
             ShowDragFeedback(true);
             try { DragMove(); } catch { /* ignore exceptions during the move */ }
+            // DragMove's modal loop swallows the button-up: end the drag here.
+            OnPreviewMouseLeftButtonUp(this, new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left));
         };
 
         AddHandler(UIElement.PreviewMouseLeftButtonDownEvent,
