@@ -1185,6 +1185,7 @@ namespace HighspeedMonitor
             {
                 try
                 {
+                    SqliteConnection.ClearAllPools();   // the pooled connection still holds the broken file
                     var broken = _dbPath + ".broken_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".db";
                     if (File.Exists(_dbPath)) File.Move(_dbPath, broken, overwrite: true);
                 }
