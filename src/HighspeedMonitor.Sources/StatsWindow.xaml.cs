@@ -92,7 +92,7 @@ public partial class StatsWindow : Window
         _maxRxTodayBps = Math.Max(_maxRxTodayBps, maxRxBps);
         _maxTxTodayBps = Math.Max(_maxTxTodayBps, maxTxBps);
 
-        _cntToday     = Math.Max(_cntToday, Math.Max(0, samples));
+        _cntToday     = Math.Max(0, samples);
         _sumRxTodayBps = Math.Max(0, samples) * Math.Max(0.0, avgRxBps);
         _sumTxTodayBps = Math.Max(0, samples) * Math.Max(0.0, avgTxBps);
 
