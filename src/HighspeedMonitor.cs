@@ -776,11 +776,17 @@ namespace HighspeedMonitor
 
         private void AfterAdapterRebind()
         {
-            _ifId = _nic?.Id ?? "";
-            _lastRx = _nic?.GetIPStatistics().BytesReceived ?? 0;
-            _lastTx = _nic?.GetIPStatistics().BytesSent ?? 0;
-            _accRx = _accTx = 0;
-            _lastT = DateTime.UtcNow;
+            // Wait out a running sample and keep the sampler off while its state is reset.
+            while (Interlocked.Exchange(ref _sampling, 1) == 1) Thread.Sleep(1);
+            try
+            {
+                _ifId = _nic?.Id ?? "";
+                _lastRx = _nic?.GetIPStatistics().BytesReceived ?? 0;
+                _lastTx = _nic?.GetIPStatistics().BytesSent ?? 0;
+                _accRx = _accTx = 0;
+                _lastT = DateTime.UtcNow;
+            }
+            finally { Interlocked.Exchange(ref _sampling, 0); }
             Log.Information("Adapter bound: {Name} ({Type})", _nic?.Name ?? "none", GetConnType());
             _tray!.BalloonTipTitle = I18n.T("title");
             _tray.BalloonTipText = _nic != null ? $"Adapter: {_nic.Name} ({GetConnType()})" : "Kein Adapter aktiv";
