@@ -975,7 +975,10 @@ namespace HighspeedMonitor
         public void RefreshTrayMenu()
         {
             _tray!.Text = I18n.T("title");
+            var old = _tray.ContextMenuStrip;
             _tray.ContextMenuStrip = BuildMenu();
+            // freed once the menu click that may have called this is done
+            if (old != null) Dispatcher.BeginInvoke(new Action(old.Dispose));
         }
 
         private ContextMenuStrip BuildMenu()
