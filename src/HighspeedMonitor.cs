@@ -212,7 +212,7 @@ namespace HighspeedMonitor
                         catch (Exception ex) { Log.Warning(ex, "Watchdog Reposition"); }
                     }));
 
-                    if (sampleLag > 10 || uiLag > 15)
+                    if (_nic != null && (sampleLag > 10 || uiLag > 15))   // with no adapter nothing is sampled
                     {
                         Log.Warning("Watchdog: lag sample={SampleLag:F1}s ui={UiLag:F1}s → restart poll", sampleLag, uiLag);
                         try { _poll?.Stop(); _poll?.Start(); }
