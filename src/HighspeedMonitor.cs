@@ -121,6 +121,18 @@ namespace HighspeedMonitor
                 ProgramState.Settings.Save();
             }
 
+            // Logger first, so the autostart warning below is written.
+            InitializeAppDataPaths();
+            Directory.CreateDirectory(_logDir);
+            Log.Logger = new LoggerConfiguration()
+                .MinimumLevel.Debug()
+                .WriteTo.File(Path.Combine(_logDir, "highspeedmonitor-.log"), LogEventLevel.Verbose, "{Timestamp:HH:mm:ss.fff} [{Level:u3}] {Message:lj} {Exception}{NewLine}",
+                               fileSizeLimitBytes: 1_073_741_824,
+                               shared: true,
+                               rollingInterval: RollingInterval.Day, retainedFileCountLimit: 7)
+                .WriteTo.Debug(LogEventLevel.Verbose, "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
+                .CreateLogger();
+
             // Autostart nur einmalig initialisieren.
             try
             {
@@ -135,17 +147,6 @@ namespace HighspeedMonitor
                     AutoStart.SetEnabled(true);
             }
             catch (Exception ex) { Log.Warning(ex, "Autostart-Initialisierung"); }
-
-            InitializeAppDataPaths();
-            Directory.CreateDirectory(_logDir);
-            Log.Logger = new LoggerConfiguration()
-                .MinimumLevel.Debug()
-                .WriteTo.File(Path.Combine(_logDir, "highspeedmonitor-.log"), LogEventLevel.Verbose, "{Timestamp:HH:mm:ss.fff} [{Level:u3}] {Message:lj} {Exception}{NewLine}",
-                               fileSizeLimitBytes: 1_073_741_824,
-                               shared: true,
-                               rollingInterval: RollingInterval.Day, retainedFileCountLimit: 7)
-                .WriteTo.Debug(LogEventLevel.Verbose, "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
-                .CreateLogger();
 
             AppDomain.CurrentDomain.UnhandledException += (s, ev) =>
                 Serilog.Log.Fatal(ev.ExceptionObject as Exception, "AppDomain.UnhandledException");
