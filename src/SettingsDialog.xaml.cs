@@ -106,10 +106,10 @@ public partial class SettingsDialog : Window
         bool autoStart = ChkAutostart.IsChecked == true;
         if (autoStart != _s.AutoStart)
         {
-            try { AutoStart.SetEnabled(autoStart); }
+            // the setting follows the registry only when the write succeeded
+            try { AutoStart.SetEnabled(autoStart); _s.AutoStart = autoStart; }
             catch (Exception ex) { Log.Warning(ex, "AutoStart.SetEnabled"); }
         }
-        _s.AutoStart = autoStart;
         _s.HideOnFullscreen = ChkHideFullscreen.IsChecked == true;
         _s.TaskbarArrowStyle = (TaskbarArrowStyle)CmbArrowStyle.SelectedIndex;
         _s.TaskbarOverlayOffsetChars = ParseInt(TxtTaskbarOffset.Text, _s.TaskbarOverlayOffsetChars);
