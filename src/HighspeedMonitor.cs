@@ -455,8 +455,7 @@ namespace HighspeedMonitor
             try
             {
                 // re-brand the tray
-                _tray!.Text = I18n.T("title");
-                _tray.ContextMenuStrip = BuildMenu();
+                RefreshTrayMenu();
 
                 _overlay?.ApplySections();
                 _overlay?.UpdateTrafficTitle();
