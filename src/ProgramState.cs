@@ -1,11 +1,7 @@
 namespace HighspeedMonitor;
 
-public enum TaskbarArrowStyle { Arrows, Letters }
-
-public enum RateUnit { Auto, Kbitps, KBps, Mbitps, MBps, Gbitps, GBps }
-
-public enum TrafficUnit { GB, GiB }
-
-public enum BillingCycleMode { MonthlyOnDay, EveryNDays }
-
-public enum OverlayCorner { BottomRight, TopRight, TopLeft, BottomLeft }
+/// <summary>Holds the application settings.</summary>
+public static class ProgramState
+{
+    public static AppSettings Settings { get; set; } = new();
+}
