@@ -30,7 +30,7 @@ namespace HighspeedMonitor
         private long _accRx = 0, _accTx = 0;
         private DataStore? _db;
         private readonly object _dbSync = new();           // Schutz für gemeinsame DB-Connection
-        private OverlayWindow2? _overlay;
+        private OverlayWindow? _overlay;
         private StatsWindow? _stats;
         private TrafficStatsWindow? _trafficStats;   // traffic report
         private TaskbarRatesHost? _taskbarRates;
@@ -621,7 +621,7 @@ namespace HighspeedMonitor
         {
             if (_overlay == null || !IsWindowReusable(_overlay))
             {
-                _overlay = new OverlayWindow2();
+                _overlay = new OverlayWindow();
                 _overlay.Closing += (s, e) => { e.Cancel = true; (s as Window)?.Hide(); RefreshTrayMenu(); };
             }
         }

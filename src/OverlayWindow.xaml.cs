@@ -9,9 +9,9 @@ using System.Windows.Threading;
 
 namespace HighspeedMonitor;
 
-public partial class OverlayWindow2 : Window
+public partial class OverlayWindow : Window
 {
-    public OverlayWindow2()
+    public OverlayWindow()
     {
         InitializeComponent();
 
