@@ -22,8 +22,8 @@ public partial class AboutWindow : Window
 
     private void Populate()
     {
-        System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
-        string? info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var asm = Assembly.GetExecutingAssembly();
+        string? info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         string versionLong = !string.IsNullOrWhiteSpace(info)
             ? info
             : (asm.GetName().Version?.ToString() ?? "1.0");

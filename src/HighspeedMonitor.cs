@@ -149,19 +149,19 @@ namespace HighspeedMonitor
             catch (Exception ex) { Log.Warning(ex, "Autostart-Initialisierung"); }
 
             AppDomain.CurrentDomain.UnhandledException += (s, ev) =>
-                Serilog.Log.Fatal(ev.ExceptionObject as Exception, "AppDomain.UnhandledException");
+                Log.Fatal(ev.ExceptionObject as Exception, "AppDomain.UnhandledException");
             DispatcherUnhandledException += (s, ev) =>
             {
-                Serilog.Log.Error(ev.Exception, "DispatcherUnhandledException");
+                Log.Error(ev.Exception, "DispatcherUnhandledException");
                 ev.Handled = true;
             };
             TaskScheduler.UnobservedTaskException += (s, ev) =>
             {
-                Serilog.Log.Error(ev.Exception, "TaskScheduler.Unobserved");
+                Log.Error(ev.Exception, "TaskScheduler.Unobserved");
                 ev.SetObserved();
             };
 
-            Serilog.Log.Information("Startup");
+            Log.Information("Startup");
 
             EnsureDatabaseHealthy();
             _db = new DataStore(_connString);
@@ -438,8 +438,8 @@ namespace HighspeedMonitor
             // Final flush: persist pending accumulated traffic so nothing is lost on exit.
             try
             {
-                var prx = System.Threading.Interlocked.Exchange(ref _accRx, 0);
-                var ptx = System.Threading.Interlocked.Exchange(ref _accTx, 0);
+                var prx = Interlocked.Exchange(ref _accRx, 0);
+                var ptx = Interlocked.Exchange(ref _accTx, 0);
                 if ((prx > 0 || ptx > 0) && !string.IsNullOrEmpty(_ifId))
                     lock (_dbSync) _db?.InsertSample(DateTime.UtcNow, _ifId, prx, ptx);
             }
@@ -755,7 +755,7 @@ namespace HighspeedMonitor
 
         private void RebindAdapter()
         {
-            Serilog.Log.Information("RebindAdapter start (Selected={Sel})", ProgramState.Settings.SelectedAdapterId ?? "auto");
+            Log.Information("RebindAdapter start (Selected={Sel})", ProgramState.Settings.SelectedAdapterId ?? "auto");
             RefreshKnownAdapters();
             var pool = NetworkInterface.GetAllNetworkInterfaces().Where(IsPhysicalRelevant);
             if (!string.IsNullOrEmpty(ProgramState.Settings.SelectedAdapterId))
@@ -1024,7 +1024,7 @@ namespace HighspeedMonitor
             m.Items.Add(tTaskbar);
 
             var tstats = new ToolStripMenuItem(I18n.T("menu.trafficStats"));
-            tstats.Click += (_, __) => Dispatcher.Invoke(new Action(OpenTrafficStats));
+            tstats.Click += (_, __) => Dispatcher.Invoke(OpenTrafficStats);
             m.Items.Add(tstats);
 
             var trace = new ToolStripMenuItem(I18n.T("menu.liveTraffic"));

@@ -371,9 +371,9 @@ public partial class OverlayWindow : Window
             for (; d != null; d = VisualTreeHelper.GetParent(d))
             {
                 if (d is System.Windows.Controls.Primitives.ButtonBase) return true;   // Buttons (BtnLive/BtnChart), RepeatButton, ScrollBar buttons
-                if (d is System.Windows.Documents.Hyperlink) return true;
-                if (d is System.Windows.Controls.TextBox) return true;
-                if (d is System.Windows.Controls.Slider) return true;
+                if (d is Hyperlink) return true;
+                if (d is TextBox) return true;
+                if (d is Slider) return true;
                 if (d is System.Windows.Controls.Primitives.RepeatButton) return true;
             }
             return false;

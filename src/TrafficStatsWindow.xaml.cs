@@ -61,7 +61,7 @@ public partial class TrafficStatsWindow : Window
                 _ => new DateTime(today.Year, today.Month, 1).AddMonths(-11),
             };
 
-            var data = ((App)System.Windows.Application.Current).GetDailyTraffic(from, today.AddDays(1));
+            var data = ((App)Application.Current).GetDailyTraffic(from, today.AddDays(1));
 
             var labels = new List<string>();
             var dl = new List<double>();
