@@ -480,10 +480,7 @@ namespace HighspeedMonitor
             {
                 if (_taskbarRates == null) _taskbarRates = new TaskbarRatesHost();
                 if (_taskbarRates.Show())
-                {
                     _taskbarRates.Reposition();
-                    return;
-                }
                 return;
             }
             try { _taskbarRates?.Hide(); } catch { }
